@@ -90,8 +90,8 @@ internal sealed class Connection : IDisposable {
         var channelKey = invitation.Derive("relay channel");
         channel = Convert.ToHexString(channelKey);
         CryptographicOperations.ZeroMemory(channelKey);
-        // Keys are labelled by the sender's name, so Blake's send key equals Otis's receive key
-        // and the other way round. Two people who chose the same name derive mismatched keys and
+        // Keys are labelled by the sender's name, so Renrono's send key equals Telmerio's receive
+        // key and the other way round. Two people who chose the same name derive mismatched keys and
         // cannot open each other's messages.
         sendKey = invitation.Derive($"messages from {Self}");
         receiveKey = invitation.Derive($"messages from {Peer}");
@@ -107,7 +107,7 @@ internal sealed class Connection : IDisposable {
     }
 
     public Person Self { get; }
-    public Person Peer => Self == Person.Blake ? Person.Otis : Person.Blake;
+    public Person Peer => Self == Person.Renrono ? Person.Telmerio : Person.Renrono;
     public string Code { get; }
     public Uri Relay { get; }
     public bool Polling { get; set; }

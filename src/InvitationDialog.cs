@@ -45,10 +45,10 @@ internal sealed class InvitationDialog : Form {
         var identityLabel = Classic.Label("Connect &as");
         identityLabel.Location = new(15, 148);
         identity.SetBounds(103, 144, 125, 25); identity.DropDownStyle = ComboBoxStyle.DropDownList;
-        identity.Items.AddRange([Person.Blake, Person.Otis]);
-        // The creator defaults to Blake and the joiner to Otis, because each side decrypts with
-        // the key labelled by the other name.
-        identity.SelectedItem = create ? Person.Blake : Person.Otis;
+        identity.Items.AddRange([Person.Renrono, Person.Telmerio]);
+        // The creator defaults to Renrono and the joiner to Telmerio, because each side decrypts
+        // with the key labelled by the other name.
+        identity.SelectedItem = create ? Person.Renrono : Person.Telmerio;
         identity.AccessibleName = "Connect as";
         error.AutoSize = false; error.SetBounds(15, 178, 435, 40); error.ForeColor = Color.Maroon;
         var connect = Classic.Button(create ? "&Create" : "&Connect");

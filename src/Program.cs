@@ -9,7 +9,9 @@ using System.Buffers.Text;
 static class Program {
     [STAThread]
     static void Main() {
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new ChatWindow());
     }
@@ -39,7 +41,7 @@ internal static class Wire {
     }
 }
 
-internal enum Person { Blake, Otis }
+internal enum Person { Renrono, Telmerio }
 
 internal sealed record Envelope(Guid Id, byte[] Nonce, byte[] Ciphertext, byte[] Tag);
 internal sealed record Inbox(Guid Instance, long Position, bool PeerOnline, Envelope[] Messages);
