@@ -56,12 +56,14 @@ public class WindowTests(RelayFixture relay) {
         Assert.Contains("0 / 1500", Labels(renrono));
         Find<TextBox>(telmerio, "Message text").Text = "Hello, Renrono";
         Click(telmerio, "&Send");
-        Until(() => Transcript(renrono).Contains("Telmerio   [") && Transcript(renrono).EndsWith("Hello, Renrono\n\n"));
+        Until(() => Transcript(renrono).Contains("Telmerio   [") &&
+            Transcript(renrono).EndsWith("Hello, Renrono\n\n"));
 
         draft.Text = "   ";
         Assert.False(Find<Button>(renrono, "&Send").Enabled);
 
-        renrono.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().SelectMany(menu => menu.DropDownItems.OfType<ToolStripMenuItem>())
+        renrono.MainMenuStrip!.Items.OfType<ToolStripMenuItem>()
+            .SelectMany(menu => menu.DropDownItems.OfType<ToolStripMenuItem>())
             .Single(item => item.Text == "&Disconnect").PerformClick();
         Assert.Empty(Transcript(renrono));
         Assert.Equal("Not connected", Find<Label>(renrono, "Renrono connection status").Text);
