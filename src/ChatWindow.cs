@@ -29,7 +29,7 @@ internal sealed class ChatWindow : Form
     private readonly Label telmerio = Classic.Label("Not connected");
     private readonly Label status = Classic.Label("Ready");
     private readonly Label relayStatus = Classic.Label("Offline");
-    private readonly Label count = Classic.Label("0 / 1500");
+    private readonly Label count = Classic.Label($"0 / {Wire.MessageCharacters}");
     private readonly Label instructions = Classic.Label("Start a conversation from the File menu.");
     private readonly Font speakerFont = Classic.Font(9, FontStyle.Bold);
     /// <summary>
@@ -85,7 +85,7 @@ internal sealed class ChatWindow : Form
         draft.TextChanged += (_, _) =>
         {
             pendingSend = null;
-            count.Text = $"{draft.TextLength} / {1500}";
+            count.Text = $"{draft.TextLength} / {Wire.MessageCharacters}";
             RefreshActions();
         };
         // Plain Enter sends; Shift+Enter and other combinations fall through to AcceptsReturn and
@@ -314,7 +314,7 @@ internal sealed class ChatWindow : Form
         draft.AcceptsReturn = true;
         draft.ScrollBars = ScrollBars.Vertical;
         // Matches the 1500 shown in the character counter.
-        draft.MaxLength = 1500;
+        draft.MaxLength = Wire.MessageCharacters;
         draft.AccessibleName = "Message text";
         compose.Controls.Add(draft, 0, 0);
         compose.SetColumnSpan(draft, 2);
@@ -565,11 +565,11 @@ internal sealed class ChatWindow : Form
         {
             // Only scheme, host and port of the parsed relay are kept; any path in the file is
             // dropped.
-            if (Wire.TryParseRelay(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ChatOTP.server")), out var relay))
+            if (Wire.TryParseRelay(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, Wire.RelaySettingsFile)), out var relay))
                 return relay.GetLeftPart(UriPartial.Authority);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
-        return "http://127.0.0.1:5057";
+        return Wire.DefaultRelay;
     }
 
     protected override void Dispose(bool disposing)

@@ -118,9 +118,9 @@ internal sealed class Connection : IDisposable {
         var id = Guid.NewGuid();
         var plaintext = Encoding.UTF8.GetBytes(message);
         try {
-            var envelope = new Envelope(id, RandomNumberGenerator.GetBytes(12),
-                new byte[plaintext.Length], new byte[16]);
-            using var aes = new AesGcm(sendKey, 16);
+            var envelope = new Envelope(id, RandomNumberGenerator.GetBytes(Wire.NonceBytes),
+                new byte[plaintext.Length], new byte[Wire.TagBytes]);
+            using var aes = new AesGcm(sendKey, Wire.TagBytes);
             // The id is authenticated as associated data, so an envelope whose id was changed
             // fails to open; the ciphertext has the same length as the plaintext.
             aes.Encrypt(envelope.Nonce, plaintext, envelope.Ciphertext, envelope.Tag, id.ToByteArray());
@@ -131,12 +131,12 @@ internal sealed class Connection : IDisposable {
     public string? Open(Envelope envelope) {
         // Malformed fields and ids that were already opened are rejected before any decryption,
         // which is how replays are ignored.
-        if (envelope.Id == Guid.Empty || envelope.Nonce?.Length != 12 ||
-            envelope.Ciphertext is not { Length: > 0 and <= 4500 } ||
-            envelope.Tag?.Length != 16 || received.Contains(envelope.Id)) return null;
+        if (envelope.Id == Guid.Empty || envelope.Nonce?.Length != Wire.NonceBytes ||
+            envelope.Ciphertext is not { Length: > 0 and <= Wire.MaxMessageBytes } ||
+            envelope.Tag?.Length != Wire.TagBytes || received.Contains(envelope.Id)) return null;
         var plaintext = new byte[envelope.Ciphertext.Length];
         try {
-            using var aes = new AesGcm(receiveKey, 16);
+            using var aes = new AesGcm(receiveKey, Wire.TagBytes);
             aes.Decrypt(envelope.Nonce, envelope.Ciphertext, envelope.Tag, plaintext, envelope.Id.ToByteArray());
             // An id is recorded only after authentication succeeds, so a forged envelope cannot
             // block a genuine one that has the same id.
