@@ -27,8 +27,7 @@ internal sealed class Invitation : IDisposable {
     public Uri Relay { get; }
 
     public static Invitation Create(string address) {
-        var relay = ParseRelay(address);
-        return new(relay, RandomNumberGenerator.GetBytes(32));
+        return new(ParseRelay(address), RandomNumberGenerator.GetBytes(32));
     }
 
     public static Invitation Parse(string code) {

@@ -7,7 +7,6 @@
  */
 namespace ChatOtp;
 
-
 internal sealed class InvitationDialog : Form {
     readonly bool create;
     readonly TextBox input = new();

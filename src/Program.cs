@@ -4,8 +4,6 @@
  */
 namespace ChatOtp;
 
-using System.Buffers.Text;
-
 static class Program {
     [STAThread]
     static void Main() {
