@@ -4,6 +4,8 @@
  */
 namespace ChatOtp;
 
+using System.Diagnostics.CodeAnalysis;
+
 static class Program {
     [STAThread]
     static void Main() {
@@ -28,7 +30,7 @@ internal static class Wire {
     public const string DefaultRelay = "http://127.0.0.1:5057";
     public const string RelaySettingsFile = "ChatOTP.server";
 
-    public static bool TryParseRelay(string? address, out Uri? relay) {
+    public static bool TryParseRelay(string? address, [NotNullWhen(true)] out Uri? relay) {
         if (Uri.TryCreate(address?.Trim(), UriKind.Absolute, out relay) &&
             relay.UserInfo.Length == 0 && relay.Query.Length == 0 && relay.Fragment.Length == 0 &&
             relay.AbsolutePath == "/" && (relay.Scheme == Uri.UriSchemeHttps ||
